@@ -1,10 +1,6 @@
 using System.Text.Json;
-using YoYo.Codegen.Utils;
-using YoYo.Codegen;
 using YoYoStudio;
-using YoYoStudio.BroadcastingSystem;
 using YoYoStudio.Core.Utils;
-using YoYoStudio.DialogWrapper;
 using YoYoStudio.GUI;
 using YoYoStudio.GUI.Gadgets;
 using YoYoStudio.Resources;

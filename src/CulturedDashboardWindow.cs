@@ -1,16 +1,8 @@
 using YoYoStudio.GUI;
-using static YoYoStudio.DialogWrapper.DWUtilities;
-using YoYoStudio.BroadcastingSystem;
-using YoYo.Codegen;
-using YoYo.Codegen.Utils;
 using YoYoStudio.Core.Utils;
 using YoYoStudio.Resources;
-using YoYoStudio.Inspector;
 using YoYoStudio;
-using YoYoStudio.DialogWrapper;
 using YoYoStudio.GUI.Gadgets;
-using YoYoStudio.Resources.MacroRuntime;
-using YoYoStudio.ErrorDetails;
 using System.Text.Json;
 
 namespace Cultured;
@@ -210,7 +202,7 @@ internal sealed class CulturedDashboardWindow : Window
 /// <summary>Layout helpers that set gadget coordinates in DPI pixels.</summary>
 internal static class LayoutExtensions
 {
-    public static T FillParent<T>(this T gadget, int left, int top, int right, int bottom) where T : GUIBase
+    public static T FillParent<T>(this T gadget, int left = 0, int top = 0, int right = 0, int bottom = 0) where T : GUIBase
     {
         gadget.Left = GUIMeasurement.DpiPixels(left);
         gadget.Top = GUIMeasurement.DpiPixels(top);

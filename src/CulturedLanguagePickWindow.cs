@@ -4,10 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using YoYoStudio.GUI;
 using YoYoStudio.GUI.Gadgets;
-using YoYoStudio.GUI.Resources;
 using YoYoStudio.GUI.Styles;
-using YoYoStudio.Plugins.UI;
-using bUtility;
 
 namespace Cultured;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using YoYoStudio.Core.Utils;
-using YoYoStudio.Core.Utils.JSON;
 using YoYoStudio.GUI;
 using YoYoStudio.GUI.Gadgets;
 using YoYoStudio.GUI.Styles;

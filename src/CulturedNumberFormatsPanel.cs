@@ -1,4 +1,3 @@
-using YoYoStudio.Gadgets;
 using YoYoStudio.GUI;
 using YoYoStudio.GUI.Gadgets;
 

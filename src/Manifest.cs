@@ -114,6 +114,45 @@ static class Manifest {
         Save(Root, path);
     }
 
+    /// <summary>
+    /// The pipeline's view of WorkingDir/manifest.json; a missing file loads as an empty doc.
+    /// </summary>
+    public static Pipeline.ManifestDoc Load(Pipeline.PipelineContext ctx) {
+        var Path = ManifestPath(ctx);
+        var Doc = new Pipeline.ManifestDoc();
+
+        if (!File.Exists(Path)) {
+            return Doc;
+        }
+
+        Doc.Version = JsonNode.Parse(File.ReadAllText(Path))?["version"]?.GetValue<int>() ?? 1;
+
+        foreach (var Row in Load(Path)) {
+            Doc.Strings[Row.Id] = new Pipeline.ManifestEntry {
+                Text = Row.Text, File = Row.File, Line = Row.Line, Comments = Row.Comments,
+                CommentLocked = Row.CommentLocked, Translations = Row.Translations
+            };
+        }
+
+        return Doc;
+    }
+
+    public static void Save(Pipeline.PipelineContext ctx, Pipeline.ManifestDoc doc) {
+        var Strings = new JsonObject();
+
+        foreach (var (Id, Entry) in doc.Strings) {
+            Strings[Id] = new JsonObject {
+                ["text"] = Entry.Text, ["file"] = Entry.File, ["line"] = Entry.Line,
+                ["comment_locked"] = Entry.CommentLocked, ["comments"] = Entry.Comments,
+                ["translations"] = new JsonObject(Entry.Translations.Select(T => KeyValuePair.Create(T.Key, (JsonNode?)T.Value)))
+            };
+        }
+
+        Save(new JsonObject { ["version"] = doc.Version, ["strings"] = Strings }, ManifestPath(ctx));
+    }
+
+    static string ManifestPath(Pipeline.PipelineContext ctx) => System.IO.Path.Combine(ctx.WorkingDir, "manifest.json");
+
     static void Save(JsonObject Root, string path) {
         var Options = new JsonSerializerOptions {
             WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, TypeInfoResolver = new DefaultJsonTypeInfoResolver()

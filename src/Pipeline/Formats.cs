@@ -62,7 +62,7 @@ public static class Formats
     /// <summary>
     /// Null becomes an empty cell; inner quotes are doubled, so a"b is written as "a""b".
     /// </summary>
-    private static string Q(string? s) => "\"" + (s ?? "").Replace("\"", "\"\"") + "\"";
+    internal static string Q(string? s) => "\"" + (s ?? "").Replace("\"", "\"\"") + "\"";
 
     /// <summary>Parse CSV text into rows of cells (RFC 4180, lenient about CRLF). First row is the header.</summary>
     public static List<List<string>> ParseCsvCells(string text)
