@@ -641,6 +641,8 @@ internal sealed class CulturedFontsPanel : GUIBase
         // New composites start with 32-126, the 95 printable ASCII code points.
         composite.Ranges.Add("32-126");
         composites.Add(composite);
+        // The new composite gets one blank mapping per project language, as Load gives the others.
+        SyncCompositesToLanguages();
         selectedComposite = composites.Count - 1;
         Persist();
         RenderComposites();
@@ -774,6 +776,8 @@ internal sealed class CulturedFontsPanel : GUIBase
                     tagFont(chosen);
                 }
                 Persist();
+                // Redrawn so the glyph count of the newly mapped font shows.
+                RenderDetail();
             });
 
             // -1 marks "no font mapped" and leaves the glyph cell blank; the provider's result is
