@@ -15,6 +15,13 @@ namespace Cultured.Tests;
 /// </summary>
 internal sealed class Host : IDisposable
 {
+    /// <summary>Two strings of one group; Start is translated to French and has a comment locked from the source.</summary>
+    public const string TwoStrings = """
+        { "version": 1, "strings": {
+          "menu::Start": { "text": "Start", "file": "scripts/a.gml", "line": "1", "comment_locked": true, "comments": "From source", "translations": { "fr": "Démarrer" } },
+          "menu::Quit": { "text": "Quit", "file": "scripts/a.gml", "line": "2", "comment_locked": false, "comments": "", "translations": {} } } }
+        """;
+
     public static readonly string Repo = FindRepo();
     public readonly string ProjectDir = Directory.CreateTempSubdirectory("cultured").FullName;
     public readonly List<string> Log = new();

@@ -7,12 +7,6 @@ namespace Cultured.Tests;
 /// <summary>Jobs 5, 6, 17 and 20 to 24: the runner's steps through the dashboard's buttons.</summary>
 public class PipelineTests
 {
-    private const string TwoStrings = """
-        { "version": 1, "strings": {
-          "menu::Start": { "text": "Start", "file": "a.gml", "line": "1", "comment_locked": false, "comments": "", "translations": { "fr": "Démarrer" } },
-          "menu::Quit": { "text": "Quit", "file": "a.gml", "line": "2", "comment_locked": false, "comments": "", "translations": {} } } }
-        """;
-
     /// <summary>Picks a step in the Dashboard's action combo ("" for All Stages), clicks run and waits.</summary>
     private static void Run(Host host, string step = "")
     {
@@ -50,7 +44,7 @@ public class PipelineTests
     public void Generate_Report_writes_coverage_untranslated_ids_and_duplicate_keys()
     {
         using var host = new Host().Config("\"fr\"");
-        host.Write("Cultured/manifest.json", TwoStrings);
+        host.Write("Cultured/manifest.json", Host.TwoStrings);
         host.Open();
 
         Host.Click(host.Dashboard, "Generate Report");
@@ -65,7 +59,7 @@ public class PipelineTests
     public void Transfer_imports_translations_for_known_ids_and_exports_every_target_language()
     {
         using var host = new Host().Config("\"fr\", \"de\"");
-        host.Write("Cultured/manifest.json", TwoStrings);
+        host.Write("Cultured/manifest.json", Host.TwoStrings);
         var import = new List<EntryRow> { new() { Id = "menu::Quit", Translation = "Quitter" }, new() { Id = "gone::x", Translation = "X" } };
         Directory.CreateDirectory(Path.Combine(host.CulturedDir, "import"));
         Formats.WriteEntries("csv", Path.Combine(host.CulturedDir, "import", "fr.csv"), import);
@@ -85,7 +79,7 @@ public class PipelineTests
     public void Compile_writes_every_native_text_and_the_non_empty_translations_to_loc_bin()
     {
         using var host = new Host().Config("\"fr\"");
-        host.Write("Cultured/manifest.json", TwoStrings);
+        host.Write("Cultured/manifest.json", Host.TwoStrings);
         host.Open();
 
         Run(host, "compile");
