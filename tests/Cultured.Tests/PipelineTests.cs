@@ -22,7 +22,7 @@ public class PipelineTests
     [Fact]
     public void All_stages_run_gather_transfer_and_compile_in_config_order_with_the_run_buttons_disabled()
     {
-        using var host = new Host().Config("\"fr\"");
+        using var host = new Host().Config("\"fr\"", pipeline: "\"gather\", \"compile\", \"transfer\"");
         host.Write("scripts/a.gml", "show(cultured(\"menu\", \"Start\"));");
         host.Open();
         var gate = new ManualResetEventSlim();
@@ -34,7 +34,7 @@ public class PipelineTests
         gate.Set();
         host.WaitForRun();
 
-        Assert.Equal(new[] { "Running gather", "Running transfer", "Running compile" }, host.Log.Where(l => l.StartsWith("Running")));
+        Assert.Equal(new[] { "Running gather", "Running compile", "Running transfer" }, host.Log.Where(l => l.StartsWith("Running")));
         Assert.Contains("\"menu::Start\"", host.Read("Cultured/export/fr.csv"));
         Assert.True(File.Exists(Path.Combine(host.ProjectDir, "datafiles", "loc.bin")));
         Assert.False(Host.Button(host.Dashboard, "Generate Report").RequestDisabled);
