@@ -39,7 +39,7 @@ public sealed class PipelineRunner
 
     private List<string> Pipeline()
     {
-        List<string> steps = CulturedConfig.Read(Path.Combine(ctx.WorkingDir, "config.json")).Pipeline;
+        List<string> steps = StepConfig.Read(ctx).Pipeline;
         return steps.Count > 0 ? steps : BuiltinSteps.ToList();
     }
 
