@@ -146,7 +146,7 @@ internal sealed class CulturedConfig
     // ---- fonts (composites) ----
 
     /// <summary>Reads the <c>fonts.&lt;name&gt;</c> objects as composite fonts; non-object values
-    /// under <c>fonts</c> are skipped.</summary>
+    /// under <c>fonts</c> and <c>fonts.language_ranges</c> are skipped.</summary>
     public static List<CompositeFont> ReadCompositeFonts(string path)
     {
         var list = new List<CompositeFont>();
@@ -157,7 +157,7 @@ internal sealed class CulturedConfig
         }
         foreach (var (name, node) in fonts)
         {
-            if (node is not JsonObject comp)
+            if (node is not JsonObject comp || name == "language_ranges")
             {
                 continue;
             }
@@ -205,11 +205,10 @@ internal sealed class CulturedConfig
             fonts = new JsonObject();
             root["fonts"] = fonts;
         }
-        // Only object-valued entries are composites; scalar keys under fonts, such as
-        // default_ranges (an array) or language_ranges (an object), would match too, so
-        // language_ranges is removed here unless a composite rewrites it, while default_ranges
-        // survives because it is an array.
-        foreach (var nameKey in fonts.Where(kv => kv.Value is JsonObject).Select(kv => kv.Key).ToList())
+        // Only object-valued entries are composites; of the other keys under fonts,
+        // default_ranges (an array) is left because it is not an object, and language_ranges
+        // (an object) is left by name.
+        foreach (var nameKey in fonts.Where(kv => kv.Value is JsonObject && kv.Key != "language_ranges").Select(kv => kv.Key).ToList())
         {
             fonts.Remove(nameKey);
         }

@@ -151,6 +151,16 @@ public class TabTests
         Host.Click(host.Dialog(), "Digits");
         Host.Click(host.Dialog(), "Cancel");
         Assert.Equal(before, host.Read("Cultured/config.json"));
+
+        Host.Click(fonts, "Add Composite Font");
+        Input.Type(Host.All<TextBox>(host.Dialog()).Single(), "Main");
+        Host.Click(host.Dialog(), "OK");
+        Assert.Equal("[\"32-126\"]", Config(host)["fonts"]!["language_ranges"]!["fr"]!.ToJsonString());
+        host.Dashboard.Close(eWindowCloseReason.UserClosed);
+        host.Open();
+        host.Tab("Composite Fonts");
+        Assert.DoesNotContain("language_ranges", host.Screen());
+        Assert.Equal("{\"fr\":[\"32-126\"]}", Config(host)["fonts"]!["language_ranges"]!.ToJsonString());
     }
 
     [Fact]
