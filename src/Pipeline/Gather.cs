@@ -367,12 +367,13 @@ public static class Gather
         {
             int splitIndex = -1;
             // The group is everything before the last "::", which is safe because text is escaped.
-            // Autogen keys are left out because their text is part of the group.
+            // Keys whose last part is not the escaped text (room ids end in a variable name) are
+            // left out, and so are autogen keys, because their text is part of the group.
             for (int i = key.Length - 2; i >= 0; i--)
             {
                 if (key[i] == ':' && key[i + 1] == ':') { splitIndex = i; break; }
             }
-            if (splitIndex < 0) continue;
+            if (splitIndex < 0 || key[(splitIndex + 2)..] != EscapeNative(text)) continue;
             string groupKey = key[..splitIndex];
             if (groupKey.StartsWith("autogen::", StringComparison.Ordinal)) continue;
             if (!seenByGroup.TryGetValue(groupKey, out var set)) seenByGroup[groupKey] = set = new HashSet<string>();
