@@ -8,8 +8,6 @@ namespace Cultured.Tests;
 /// <summary>Jobs 13 and 14: composite fonts and sprites over the IDE's project assets.</summary>
 public class AssetTests
 {
-    private static JsonNode Config(Host host) => JsonNode.Parse(host.Read("Cultured/config.json"))!;
-
     [Fact]
     public void Composite_font_is_added_through_the_prompt_and_maps_a_tagged_font_asset_per_language()
     {
@@ -29,7 +27,7 @@ public class AssetTests
         TableGadget table = Host.All<TableGadget>(fonts).Single();
         Input.Choose((ComboBox)table.GetRows()[1].Children[1], 0);
 
-        Assert.Equal("fnt_main", (string?)Config(host)["fonts"]!["Main"]!["fr"]);
+        Assert.Equal("fnt_main", (string?)host.ReadConfig()["fonts"]!["Main"]!["fr"]);
         Assert.Contains("cultured_font", ProjectInfo.Resources.OfType<GMFont>().Single().tags);
         Assert.Contains("Row: Label \"fr - French\" | ComboBox \"fnt_main\" | Label \"2 glyphs\"", host.Screen());
     }
@@ -52,11 +50,11 @@ public class AssetTests
         Pick(0, "spr_logo");
         Input.Click(Host.All<Button>(table.GetRows()[0]).Single(b => b.Label == "+"));
         Pick(1, "spr_logo");
-        Assert.Equal("spr_logo", (string?)Config(host)["sprites"]!["spr_logo:1"]!["fr"]);
+        Assert.Equal("spr_logo", (string?)host.ReadConfig()["sprites"]!["spr_logo:1"]!["fr"]);
 
         Pick(1, "None");
 
-        JsonNode composite = Config(host)["sprites"]!["spr_logo:1"]!;
+        JsonNode composite = host.ReadConfig()["sprites"]!["spr_logo:1"]!;
         Assert.Equal(1, (int)composite["en"]!["subimage"]!);
         Assert.Null(composite["fr"]);
         Assert.Contains("cultured_sprite", ProjectInfo.Resources.OfType<GMSprite>().Single().tags);

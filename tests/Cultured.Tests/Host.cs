@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Cultured.Pipeline;
 using YoYoStudio.GUI;
 using YoYoStudio.GUI.Gadgets;
@@ -51,6 +52,8 @@ internal sealed class Host : IDisposable
     }
 
     public string Read(string relative) => File.ReadAllText(Path.Combine(ProjectDir, relative));
+
+    public JsonNode ReadConfig() => JsonNode.Parse(Read("Cultured/config.json"))!;
 
     /// <summary>A set-up project: config.json with these target languages and this pipeline and extra JSON.</summary>
     public Host Config(string languages = "", string extra = "", string pipeline = "")

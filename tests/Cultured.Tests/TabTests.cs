@@ -8,8 +8,6 @@ namespace Cultured.Tests;
 /// <summary>Jobs 7 to 12, 15, 16 and 18: the tabs' editing, driven as a user would.</summary>
 public class TabTests
 {
-    private static JsonNode Config(Host host) => JsonNode.Parse(host.Read("Cultured/config.json"))!;
-
     private static string Text(GUIBase cell) => cell switch { Label l => l.Caption, TextBox t => t.Text ?? "", _ => "" };
 
     private static List<string> Column(TableGadget table, int column) => table.GetRows().Select(r => Text(r.Children[column])).ToList();
@@ -138,13 +136,13 @@ public class TabTests
         Host.Click(editor, "Add from text");
         Input.Click(Host.All<Button>(Host.All<TableGadget>(editor).Single().GetRows()[0]).Single());
         Host.Click(editor, "Save");
-        Assert.Equal("[\"65-70\",\"120-121\"]", Config(host)["fonts"]!["default_ranges"]!.ToJsonString());
+        Assert.Equal("[\"65-70\",\"120-121\"]", host.ReadConfig()["fonts"]!["default_ranges"]!.ToJsonString());
 
         Input.Choose(Host.All<ComboBox>(fonts)[0], 1);
         Input.Click(pencils[1]);
         Host.Click(host.Dialog(), "ASCII");
         Host.Click(host.Dialog(), "Save");
-        Assert.Equal("[\"32-126\"]", Config(host)["fonts"]!["language_ranges"]!["fr"]!.ToJsonString());
+        Assert.Equal("[\"32-126\"]", host.ReadConfig()["fonts"]!["language_ranges"]!["fr"]!.ToJsonString());
 
         string before = host.Read("Cultured/config.json");
         Input.Click(pencils[0]);
@@ -155,25 +153,25 @@ public class TabTests
         Host.Click(fonts, "Add Composite Font");
         Input.Type(Host.All<TextBox>(host.Dialog()).Single(), "Main");
         Host.Click(host.Dialog(), "OK");
-        Assert.Equal("[\"32-126\"]", Config(host)["fonts"]!["language_ranges"]!["fr"]!.ToJsonString());
+        Assert.Equal("[\"32-126\"]", host.ReadConfig()["fonts"]!["language_ranges"]!["fr"]!.ToJsonString());
         host.Dashboard.Close(eWindowCloseReason.UserClosed);
         host.Open();
         host.Tab("Composite Fonts");
         Assert.DoesNotContain("language_ranges", host.Screen());
-        Assert.Equal("{\"fr\":[\"32-126\"]}", Config(host)["fonts"]!["language_ranges"]!.ToJsonString());
+        Assert.Equal("{\"fr\":[\"32-126\"]}", host.ReadConfig()["fonts"]!["language_ranges"]!.ToJsonString());
     }
 
     [Fact]
     public void Number_formats_write_a_new_languages_defaults_at_once_and_save_edits()
     {
         using var host = new Host().Config("\"fr\"").Open();
-        Assert.Equal("{\"decimal\":\",\",\"group\":\" \"}", Config(host)["number_format"]!["fr"]!.ToJsonString());
+        Assert.Equal("{\"decimal\":\",\",\"group\":\" \"}", host.ReadConfig()["number_format"]!["fr"]!.ToJsonString());
         TableGadget table = Host.All<TableGadget>(host.Tab("Number Formats")).Single();
 
         Input.Type((TextBox)table.GetRows()[1].Children[1], ".");
         Input.Choose((ComboBox)table.GetRows()[1].Children[3], 2);
 
-        Assert.Equal("{\"decimal\":\".\",\"group\":\" \",\"style\":\"indian\"}", Config(host)["number_format"]!["fr"]!.ToJsonString());
+        Assert.Equal("{\"decimal\":\".\",\"group\":\" \",\"style\":\"indian\"}", host.ReadConfig()["number_format"]!["fr"]!.ToJsonString());
     }
 
     [Fact]
@@ -186,11 +184,11 @@ public class TabTests
         Input.Click(Host.All<Button>(languages).First(b => b.Label == "+"));
         Input.Choose(Host.All<ComboBox>(host.Dialog()).Single(), 1);
         Host.Click(host.Dialog(), "OK");
-        Assert.Equal("[\"fr\",\"fr-CA\"]", Config(host)["languages"]!.ToJsonString());
+        Assert.Equal("[\"fr\",\"fr-CA\"]", host.ReadConfig()["languages"]!.ToJsonString());
 
         Input.Click((Button)Host.All<TableGadget>(languages)[0].GetRows()[0].Children[1]);
         Host.Click(host.Dialog(), "OK");
-        Assert.Equal("[\"fr-CA\"]", Config(host)["languages"]!.ToJsonString());
+        Assert.Equal("[\"fr-CA\"]", host.ReadConfig()["languages"]!.ToJsonString());
 
         Host.Click(languages, "Add mapping");
         Input.Click(Host.All<Button>(languages).Last(b => b.Label == "+"));
@@ -199,7 +197,7 @@ public class TabTests
         Input.Choose((ComboBox)alias.Children[2], 2);
         Input.Choose(Combo("en - English"), 0);
 
-        JsonNode config = Config(host);
+        JsonNode config = host.ReadConfig();
         Assert.Equal("de", (string?)config["native"]);
         Assert.Equal("{\"fallback\":\"fr\",\"fr-ca\":\"fr-CA\"}", config["language_map"]!["regions"]!["fr"]!.ToJsonString());
         Assert.Equal("{\"fr-CA\":\"fr\"}", config["language_map"]!["aliases"]!.ToJsonString());
@@ -216,7 +214,7 @@ public class TabTests
 
         Input.Drag(table, 3, 0);
 
-        Assert.Equal("[\"zz\",\"gather\",\"transfer\",\"compile\"]", Config(host)["pipeline"]!.ToJsonString());
+        Assert.Equal("[\"zz\",\"gather\",\"transfer\",\"compile\"]", host.ReadConfig()["pipeline"]!.ToJsonString());
         Assert.Contains("Saved pipeline order (4 steps).", host.Screen());
     }
 }
