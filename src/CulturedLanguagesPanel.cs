@@ -155,6 +155,10 @@ namespace Cultured
             try
             {
                 var config = CulturedConfig.Read(this.configPath);
+                // Every read comes before any list is cleared, so a failed read keeps the lists as
+                // they were and nothing half-read is laid out or saved.
+                var fileAliases = CulturedConfig.ReadAliases(this.configPath);
+                var fileRegions = CulturedConfig.ReadRegions(this.configPath);
                 // Names are keyed case-insensitively, so CodeDisplay finds "en-us" under "en-US".
                 codeNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var kv in config.LanguageCodes) codeNames[kv.Key] = kv.Value;
@@ -164,10 +168,10 @@ namespace Cultured
                 this.codes.Clear();
                 this.codes.AddRange(config.Languages);
                 this.aliases.Clear();
-                foreach (var (from, to) in CulturedConfig.ReadAliases(this.configPath))
+                foreach (var (from, to) in fileAliases)
                     this.aliases.Add(new AliasRow { From = from, To = to });
                 regions.Clear();
-                foreach (var (b, r, t) in CulturedConfig.ReadRegions(this.configPath))
+                foreach (var (b, r, t) in fileRegions)
                 {
                     // A region key of "default" in the file is shown and edited as "fallback", so
                     // both spellings mean the same row.

@@ -126,8 +126,8 @@ internal sealed class CulturedRangesWindow : Window
                 && a <= b)
             {
                 // A reversed range such as "90-65" yields nothing, so callers treat it as
-                // malformed.
-                for (int cp = a; cp <= b; cp++) yield return cp;
+                // malformed. The counter is a long so an upper bound of int.MaxValue still ends.
+                for (long cp = a; cp <= b; cp++) yield return (int)cp;
             }
         }
         else if (int.TryParse(t, out int c))

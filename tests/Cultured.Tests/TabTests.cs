@@ -147,6 +147,11 @@ public class TabTests
         string before = host.Read("Cultured/config.json");
         Input.Click(pencils[0]);
         Host.Click(host.Dialog(), "Digits");
+        List<TextBox> rangeBoxes = Host.All<TextBox>(host.Dialog());
+        Input.Type(rangeBoxes[0], "2147483646");
+        Input.Type(rangeBoxes[1], "2147483647");
+        Host.Click(host.Dialog(), "Add range");
+        Assert.Contains("4 ranges · 20 glyphs total", host.Screen(host.Dialog()));
         Host.Click(host.Dialog(), "Cancel");
         Assert.Equal(before, host.Read("Cultured/config.json"));
 
@@ -201,6 +206,12 @@ public class TabTests
         Assert.Equal("de", (string?)config["native"]);
         Assert.Equal("{\"fallback\":\"fr\",\"fr-ca\":\"fr-CA\"}", config["language_map"]!["regions"]!["fr"]!.ToJsonString());
         Assert.Equal("{\"fr-CA\":\"fr\"}", config["language_map"]!["aliases"]!.ToJsonString());
+
+        host.Config("\"fr\"", ", \"language_map\": { \"regions\": { \"fr\": { \"fr-be\": 5 } } }");
+        string unreadable = host.Read("Cultured/config.json");
+        host.Frame();
+        Assert.Contains("Could not read config.json", host.Screen());
+        Assert.Equal(unreadable, host.Read("Cultured/config.json"));
     }
 
     [Fact]
