@@ -287,9 +287,9 @@ internal sealed class CulturedDashboardPanel : GUIBase
         // A dirty table skips the reload but leaves manifestSeen unchanged, so the reload is
         // retried on a later call once the edits are saved.
         if ((manifestTime != manifestSeen || pipelineTime != pipelineSeen) && !IsDirty()) LoadData();
-        // The action row is rebuilt even while the table is dirty, because it holds no user edits.
-        // BuildActionRow records pipelineSeen itself.
-        if (pipelineTime != pipelineSeen) BuildActionRow();
+        // The action row waits with the reload while the table is dirty, because BuildActionRow
+        // records pipelineSeen itself and the skipped reload would then never be retried.
+        if (pipelineTime != pipelineSeen && !IsDirty()) BuildActionRow();
     }
 
     private static DateTime Mtime(string path) => File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue;
@@ -426,7 +426,7 @@ internal sealed class CulturedDashboardPanel : GUIBase
         int missing = 0;
         if (manifest is not null)
         {
-            foreach (string language in targetLanguages)
+            foreach (string language in targetLanguages.Distinct())
             {
                 if (language == NativeLang) continue;
                 (int translatedCount, int manifestCount) = Coverage(language);

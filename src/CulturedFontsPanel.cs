@@ -675,11 +675,15 @@ internal sealed class CulturedFontsPanel : GUIBase
             return;
         }
         composites.RemoveAt(index);
-        // The selection stays at the same index, moving to the new last item only when the old one
-        // fell off the end.
+        // The selection follows its composite when one above it is removed; when the selected one
+        // goes, it stays at the same index, moving to the new last item only when it fell off the end.
         if (composites.Count == 0)
         {
             selectedComposite = -1;
+        }
+        else if (index < selectedComposite)
+        {
+            selectedComposite--;
         }
         else if (selectedComposite >= composites.Count)
         {

@@ -182,8 +182,9 @@ namespace Cultured
                 // Any value other than "po", including null or a different case, falls back to
                 // csv.
                 SetFormat(cfg.Format == "po" ? "po" : "csv");
-                LoadPipeline(cfg.Pipeline);
+                // Cleared before LoadPipeline, whose merge write-back may report a save error.
                 statusLabel.Caption = "";
+                LoadPipeline(cfg.Pipeline);
             }
             catch (Exception e)
             {
@@ -254,7 +255,8 @@ namespace Cultured
                 statusLabel.Caption = "Could not update format in config.json: "
                     + e.GetType().Name + ": " + e.Message;
                 // Returns before SetFormat, so the stored format and the convert callback stay
-                // untouched when the config write fails.
+                // untouched when the config write fails, and the combo shows the stored format again.
+                UpdateFormatDisplay();
                 return;
             }
 

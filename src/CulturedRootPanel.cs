@@ -423,6 +423,7 @@ internal sealed class CulturedRootPanel : GUIBase {
 			this.disposed = true;
 			this.helpButton.OnButtonClick.Remove(this.helpClick);
 			if (this.problemLinkButton != null && this.problemLinkClick != null) this.problemLinkButton.OnButtonClick.Remove(this.problemLinkClick);
+			if (this.installButton != null && this.installClick != null) this.installButton.OnButtonClick.Remove(this.installClick);
 			foreach (GUIBase panel in new GUIBase[] { this.dashboardPanel, this.stringTablesPanel, this.fontsPanel, this.spritesPanel, this.numberFormatsPanel, this.languagesPanel, this.pipelinePanel }) {
 				// skips panels already destroyed so Destroy isn't called on them twice.
 				if (!panel.Destroyed) panel.Destroy();

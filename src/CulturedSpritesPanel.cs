@@ -324,9 +324,10 @@ internal sealed class CulturedSpritesPanel : GUIBase
     {
         if (index < 0 || index >= composites.Count) return;
         string label = CompositeLabel(composites[index]);
+        var target = composites[index];
         var confirm = new CulturedConfirmWindow("Delete composite sprite",
             $"Delete the '{label}' composite sprite and all its language mappings? This cannot be undone.",
-            () => DeleteComposite(index), null);
+            () => DeleteComposite(composites.IndexOf(target)), null);
         YoYoStudio.IDE.WindowManager.AddWindow(confirm, false, true, YoYoStudio.GUI.WindowManager.CurrentDesktopID);
         YoYoStudio.IDE.WindowManager.SetFocus(confirm, true);
 
@@ -337,6 +338,7 @@ internal sealed class CulturedSpritesPanel : GUIBase
         if (index < 0 || index >= composites.Count) return;
         composites.RemoveAt(index);
         if (composites.Count == 0) selectedComposite = -1;
+        else if (index < selectedComposite) selectedComposite--;
         else if (selectedComposite >= composites.Count) selectedComposite = composites.Count - 1;
         Persist();
         RenderComposites();
