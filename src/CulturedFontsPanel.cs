@@ -676,7 +676,8 @@ internal sealed class CulturedFontsPanel : GUIBase
         }
         composites.RemoveAt(index);
         // The selection follows its composite when one above it is removed; when the selected one
-        // goes, it stays at the same index, moving to the new last item only when it fell off the end.
+        // goes, it stays at the same index, moving to the new last item only when it fell off the
+        // end.
         if (composites.Count == 0)
         {
             selectedComposite = -1;

@@ -323,8 +323,8 @@ internal sealed class CulturedSpritesPanel : GUIBase
     private void ConfirmDeleteComposite(int index)
     {
         if (index < 0 || index >= composites.Count) return;
-        string label = CompositeLabel(composites[index]);
         var target = composites[index];
+        string label = CompositeLabel(target);
         var confirm = new CulturedConfirmWindow("Delete composite sprite",
             $"Delete the '{label}' composite sprite and all its language mappings? This cannot be undone.",
             () => DeleteComposite(composites.IndexOf(target)), null);
